@@ -35,6 +35,7 @@ namespace ObmeTo
         #region mainwindow
         public MainWindow()
         {
+            InitializeComponent();
             obmeToModel = new ObmeToModel();
             
             DiagnosticsWindow = new DiagnosticsWindow();
@@ -294,7 +295,8 @@ namespace ObmeTo
 
         private void ExitMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Application.Current.Shutdown();
+            // Closing the main window ends the program, and Window_Closing can still cancel it.
+            Close();
         }
 
         private void ResetSettingsToDefault_Click(object sender, RoutedEventArgs e)
@@ -502,6 +504,48 @@ namespace ObmeTo
         {
             if ((this.DataContext as ObmeToModel).LivePlots == null) return;
             (this.DataContext as ObmeToModel).LivePlots.ResetHistogram();
+        }
+
+        private void HistogramLinearYCheckBox_Changed(object sender, RoutedEventArgs e)
+        {
+            if ((this.DataContext as ObmeToModel).LivePlots == null) return;
+            (this.DataContext as ObmeToModel).LivePlots.SetHistogramsLogY((sender as CheckBox).IsChecked != true);
+        }
+
+        private void AccumulationCheckBox_Changed(object sender, RoutedEventArgs e)
+        {
+            if ((this.DataContext as ObmeToModel).LivePlots == null) return;
+            (this.DataContext as ObmeToModel).LivePlots.SetHistoAccumulation((sender as CheckBox).IsChecked == true);
+        }
+
+        private void HistogramAlphaSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            if ((this.DataContext as ObmeToModel).LivePlots == null) return;
+            (this.DataContext as ObmeToModel).LivePlots.SetHistogramAlpha((byte)e.NewValue);
+        }
+
+        private void TrendLogYCheckBox_Changed(object sender, RoutedEventArgs e)
+        {
+            if ((this.DataContext as ObmeToModel).LivePlots == null) return;
+            (this.DataContext as ObmeToModel).LivePlots.SetTrendLogY((sender as CheckBox).IsChecked == true);
+        }
+
+        private void NormalizeCheckBox_Changed(object sender, RoutedEventArgs e)
+        {
+            if ((this.DataContext as ObmeToModel).LivePlots == null) return;
+            (this.DataContext as ObmeToModel).LivePlots.NormalizeForNumberOfPixels = (sender as CheckBox).IsChecked == true;
+        }
+
+        /// <summary>
+        /// Text that is not a number leaves the factor as it is.
+        /// </summary>
+        private void TimeScalingTextBox_LostFocus(object sender, RoutedEventArgs e)
+        {
+            if ((this.DataContext as ObmeToModel).LivePlots == null) return;
+            if (double.TryParse((sender as TextBox).Text, out double factor))
+            {
+                (this.DataContext as ObmeToModel).LivePlots.TimeScalingFactor = factor;
+            }
         }
         #endregion
 

@@ -942,7 +942,7 @@ namespace ObmeTo
             Chan2Selection = settings.chan2Selection;
             Chan3Selection = settings.chan3Selection;
             AuxInputASamplingMode = (SYDADEX_AuxInputMode)settings.AuxInputASamplingMode;
-            AuxInputASamplingMode = (SYDADEX_AuxInputMode)settings.AuxInputASamplingMode;
+            AuxInputBSamplingMode = (SYDADEX_AuxInputMode)settings.AuxInputBSamplingMode;
             // Patterns come last, so their ActualTimeValues use the tick duration from the
             // imported rate and start mode. They are refilled in place and need non-null
             // collections, which the constructor provides.

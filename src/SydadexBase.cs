@@ -377,7 +377,6 @@ namespace ObmeTo
             /// <summary>
             /// Severity scale: 0 means no error, 1 a parameter, file or acquisition-state problem,
             /// 2 a device, sensor or FPGA communication problem, and 3 a power supply failure.
-            /// INVALID_DEAD_TIME has no entry, so it reaches the unknown-error path.
             /// </summary>
             Dictionary<SYDADEX_Return, int> errorSeverity = new Dictionary<SYDADEX_Return, int>()
             {
@@ -391,6 +390,7 @@ namespace ObmeTo
                 {SYDADEX_Return.SENSOR_FAILED , 2 },                              
                 {SYDADEX_Return.POWER_FAILED, 3 }, 
                 {SYDADEX_Return.INVALID_PIXEL_NUMBER, 1 },    
+                {SYDADEX_Return.INVALID_DEAD_TIME, 1 },
                 {SYDADEX_Return.INVALID_HALVES_CONFIG , 1 },                     
                 {SYDADEX_Return.INVALID_START_RATE , 1 },    
                 {SYDADEX_Return.INVALID_DIVISION_FACTOR, 1 },    
@@ -398,6 +398,7 @@ namespace ObmeTo
                 {SYDADEX_Return.INVALID_GATE_LENGHT , 1 }, 
                 {SYDADEX_Return.INVALID_LASER_SYNC_LENGHT , 1 },
                 {SYDADEX_Return.INVALID_CONFIG , 1 },                          
+                {SYDADEX_Return.INVALID_THRESHOLD, 1 },
                 {SYDADEX_Return.NO_SUCH_FILE_OR_DIRECTORY, 1 },              
                 {SYDADEX_Return.ACQ_ONGOING , 1 },                     
                 {SYDADEX_Return.ACQ_EXT_TRIG_TIMEOUT, 1},              
@@ -439,6 +440,7 @@ namespace ObmeTo
                 {SYDADEX_Return.SENSOR_FAILED ,    "Sensor non recognized. Please check camera power supply and data connections. If error persists call PELTARIA support." },           
                 {SYDADEX_Return.POWER_FAILED,      "Internal power supply failure. Please disconnect the camera from the supply and retry. If error persists call PELTARIA support." },               
                 {SYDADEX_Return.INVALID_PIXEL_NUMBER, "Please provide a valid pixel number, according to the current frame start frequency." },   
+                {SYDADEX_Return.INVALID_DEAD_TIME, "Please provide a valid SPAD dead time." },
                 {SYDADEX_Return.INVALID_HALVES_CONFIG , null },                  
                 {SYDADEX_Return.INVALID_START_RATE , "Please provide a valid frame start frequency or a valid frame start period, according to the current pixel number." },   
                 {SYDADEX_Return.INVALID_DIVISION_FACTOR,   "Please provide a valid external frame start division factor." },
@@ -446,10 +448,15 @@ namespace ObmeTo
                 {SYDADEX_Return.INVALID_GATE_LENGHT , "Please modify the gate pattern to accomodate the maximum lenght (frame period and no more than 65536 ticks)"},                   
                 {SYDADEX_Return.INVALID_LASER_SYNC_LENGHT , "Please modify the laser sync pattern to accomodate the maximum lenght (frame period and no more than 65536 ticks)" },     
                 {SYDADEX_Return.INVALID_CONFIG , "Loaded configuration is not valid. Check it and try again" },                          
+                {SYDADEX_Return.INVALID_THRESHOLD, "Please provide a valid threshold voltage." },
                 {SYDADEX_Return.NO_SUCH_FILE_OR_DIRECTORY,  "Please select a valid path."},             
                 {SYDADEX_Return.ACQ_ONGOING , null },                     
                 {SYDADEX_Return.ACQ_EXT_TRIG_TIMEOUT, null},              
                 {SYDADEX_Return.RAM_FULL , "Please lower the overall SPAD event rate (by either lowering the illumination, the frame rate or the number of active SPADs)." },   
+                {SYDADEX_Return.NULL_POINTER, null },
+                {SYDADEX_Return.PATTERN_TOO_LONG, null },
+                {SYDADEX_Return.INVALID_CHANNEL, null },
+                {SYDADEX_Return.INVALID_ENUM, null },
                 {SYDADEX_Return.FPGA_FAILED , "Camera not responding. Please check camera power supply and data connections." },                                
                 {SYDADEX_Return.FPGA_TIMEOUT , "Communication timeout. Please check camera power supply and data connections. If using external FrameStart, do not remove the signal for more than 10s during an acquisition." },                               
                 {SYDADEX_Return.FPGA_DONE_NOT_HIGH, "Please check camera power supply and data connections." },                                   
@@ -480,9 +487,8 @@ namespace ObmeTo
             public SydadexException() { }
             /// <summary>
             /// Severity and message are looked up separately, but one catch covers both lookups. A
-            /// code missing from either table ends with Severity 2 and "UNKNOWN ERROR!". That
-            /// includes a code that has a severity but no help string, because the catch overwrites
-            /// the severity already set.
+            /// code missing from the tables, such as a number outside the enum, ends with Severity
+            /// 2 and "UNKNOWN ERROR!".
             /// </summary>
             public SydadexException(SYDADEX_Return sdkErr)
             {

@@ -271,8 +271,8 @@ namespace ObmeTo
             if (sdkRawEnable)
                 rawFilePath = acquisitionBasePath + ".Raw.dat";
             
-            //Then configure the transfer modes and the pixel mode. Nothing is sent to the camera yet
-            ConfigAcquisition(pixelMode, sdkFramesEnable, sdkHistogramsEnable, sdkTimeTagsEnable, sdkLivePreviewEnable, false, rawFilePath);
+            //Then configure the transfer modes, the raw recording and the pixel mode. Nothing is sent to the camera yet
+            ConfigAcquisition(pixelMode, sdkFramesEnable, sdkHistogramsEnable, sdkTimeTagsEnable, sdkLivePreviewEnable, sdkRawEnable, rawFilePath);
 
         }
 

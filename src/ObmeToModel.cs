@@ -168,11 +168,15 @@ namespace ObmeTo
 
                 DeviceIsOpened = true;
                 ActivePixelsMax = pixelRows * pixelColumns;
-                ActivePixels = ActivePixelsMax;
+                // A raw file brings its own active pixels with the rest of its settings.
                 if (FileReaderMode)
                 {
                     sydadex.FileSydadexSettings = new SydadexSettings();
                     ApplyCameraSettings(sydadex.FileSydadexSettings);
+                }
+                else
+                {
+                    ActivePixels = ActivePixelsMax;
                 }
 
                 LivePlots = new LivePlotsModel(pixelRows * pixelColumns, pixelRows, pixelColumns);

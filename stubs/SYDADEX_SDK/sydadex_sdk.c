@@ -715,6 +715,8 @@ static int advance(Device *d)
 /* Exported functions */
 
 #define LOCKED(body) do { int rc_; pthread_mutex_lock(&sdkLock); rc_ = (body); pthread_mutex_unlock(&sdkLock); return rc_; } while (0)
+/* The same, for a call that needs an open camera. */
+#define LOCKED_OPEN(body) do { int rc_; pthread_mutex_lock(&sdkLock); rc_ = need_open(d); if (!rc_) rc_ = (body); pthread_mutex_unlock(&sdkLock); return rc_; } while (0)
 
 static int need_open(Device *d)
 {
@@ -876,36 +878,21 @@ static int open_converter(Device *d, const char *path)
 }
 int SYDADEX_OpenDeviceAsDataConverter(Device *d, const char *path) { LOCKED(open_converter(d, path)); }
 
-static int set_dead_time(Device *d, int32_t deadTimeNs)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_dead_time(d, deadTimeNs);
-}
-int SYDADEX_SetSpadDeadTime(Device *d, int32_t deadTimeNs) { LOCKED(set_dead_time(d, deadTimeNs)); }
+int SYDADEX_SetSpadDeadTime(Device *d, int32_t deadTimeNs) { LOCKED_OPEN(cfg_dead_time(d, deadTimeNs)); }
 
 static int get_sensor_type(Device *d, int32_t *sensorType)
 {
-    int rc = need_open(d);
-    if (!rc && !sensorType)
-        rc = NULL_POINTER;
-    if (!rc)
-        *sensorType = d->sensorType;
-    return rc;
+    if (!sensorType)
+        return NULL_POINTER;
+    *sensorType = d->sensorType;
+    return NO_ERR;
 }
-int SYDADEX_GetSensorType(Device *d, int32_t *sensorType) { LOCKED(get_sensor_type(d, sensorType)); }
+int SYDADEX_GetSensorType(Device *d, int32_t *sensorType) { LOCKED_OPEN(get_sensor_type(d, sensorType)); }
 
-static int config_sensor(Device *d, int32_t activePixels, uint8_t half1, uint8_t half2, double *maxFrequency)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_sensor(d, activePixels, half1, half2, maxFrequency);
-}
-int SYDADEX_ConfigSensor(Device *d, int32_t activePixels, uint8_t half1, uint8_t half2, double *maxFrequency) { LOCKED(config_sensor(d, activePixels, half1, half2, maxFrequency)); }
+int SYDADEX_ConfigSensor(Device *d, int32_t activePixels, uint8_t half1, uint8_t half2, double *maxFrequency) { LOCKED_OPEN(cfg_sensor(d, activePixels, half1, half2, maxFrequency)); }
 
 static int config_acquisition(Device *d, int32_t mode, uint8_t framesEnable, uint8_t histogramsEnable, uint8_t timeTagsEnable, uint8_t liveEnable, uint8_t rawEnable, const char *rawPath)
 {
-    int rc = need_open(d);
-    if (rc)
-        return rc;
     if (mode != MODE_TIMING && mode != MODE_COUNTING)
         return INVALID_ENUM;
     if (rawEnable && !rawPath)
@@ -920,15 +907,12 @@ static int config_acquisition(Device *d, int32_t mode, uint8_t framesEnable, uin
     d->rawOutPath = rawEnable ? strdup(rawPath) : NULL;
     return NO_ERR;
 }
-int SYDADEX_ConfigAcquisition(Device *d, int32_t mode, uint8_t framesEnable, uint8_t histogramsEnable, uint8_t timeTagsEnable, uint8_t liveEnable, uint8_t rawEnable, const char *rawPath) { LOCKED(config_acquisition(d, mode, framesEnable, histogramsEnable, timeTagsEnable, liveEnable, rawEnable, rawPath)); }
+int SYDADEX_ConfigAcquisition(Device *d, int32_t mode, uint8_t framesEnable, uint8_t histogramsEnable, uint8_t timeTagsEnable, uint8_t liveEnable, uint8_t rawEnable, const char *rawPath) { LOCKED_OPEN(config_acquisition(d, mode, framesEnable, histogramsEnable, timeTagsEnable, liveEnable, rawEnable, rawPath)); }
 
 static int start_acquisition(Device *d, uint64_t acqMaxFrames, int32_t integPeriodFrames)
 {
-    int rc = need_open(d);
     int pixels;
     time_t now = time(NULL);
-    if (rc)
-        return rc;
     if (d->running)
         return ACQ_ONGOING;
     if (integPeriodFrames < 1)
@@ -983,15 +967,12 @@ static int start_acquisition(Device *d, uint64_t acqMaxFrames, int32_t integPeri
     d->running = 1;
     return NO_ERR;
 }
-int SYDADEX_StartAcquisition(Device *d, uint64_t acqMaxFrames, int32_t integPeriodFrames) { LOCKED(start_acquisition(d, acqMaxFrames, integPeriodFrames)); }
+int SYDADEX_StartAcquisition(Device *d, uint64_t acqMaxFrames, int32_t integPeriodFrames) { LOCKED_OPEN(start_acquisition(d, acqMaxFrames, integPeriodFrames)); }
 
 /* Ends the acquisition with the frames produced so far; force also drops what is not yet
    downloaded. */
 static int stop_acquisition(Device *d, uint8_t force)
 {
-    int rc = need_open(d);
-    if (rc)
-        return rc;
     advance(d);
     end_acquisition(d);
     if (force) {
@@ -1000,15 +981,13 @@ static int stop_acquisition(Device *d, uint8_t force)
     }
     return NO_ERR;
 }
-int SYDADEX_StopAcquisition(Device *d, uint8_t force) { LOCKED(stop_acquisition(d, force)); }
+int SYDADEX_StopAcquisition(Device *d, uint8_t force) { LOCKED_OPEN(stop_acquisition(d, force)); }
 
 static int get_acquisition_status(Device *d, SYDADEX_AcquisitionStatus *status)
 {
-    int rc = need_open(d);
-    if (!rc && !status)
-        rc = NULL_POINTER;
-    if (rc)
-        return rc;
+    int rc;
+    if (!status)
+        return NULL_POINTER;
     rc = advance(d);
     memset(status, 0, sizeof(*status));
     status->acquisitionTime = d->rate > 0 ? d->produced / d->rate * 1e6 : 0;
@@ -1022,39 +1001,35 @@ static int get_acquisition_status(Device *d, SYDADEX_AcquisitionStatus *status)
     status->deviceRamFull = (uint8_t)d->ramFull;
     return rc;
 }
-int SYDADEX_GetAcquisitionStatus(Device *d, SYDADEX_AcquisitionStatus *status) { LOCKED(get_acquisition_status(d, status)); }
+int SYDADEX_GetAcquisitionStatus(Device *d, SYDADEX_AcquisitionStatus *status) { LOCKED_OPEN(get_acquisition_status(d, status)); }
 
 enum { FRAMES, HISTOGRAMS, TIME_TAGS };
 
 /* Copies at most capacity whole elements of one output, and only of an enabled one. */
 static int get_data(Device *d, int kind, void *buf, uint64_t capacity, uint64_t *copied)
 {
-    int rc = need_open(d);
+    int rc;
     Queue *q;
     int enabled;
-    if (!rc && (!buf || !copied))
-        rc = NULL_POINTER;
-    if (rc)
-        return rc;
+    if (!buf || !copied)
+        return NULL_POINTER;
     rc = advance(d);
     q = kind == FRAMES ? &d->frames : kind == HISTOGRAMS ? &d->histograms : &d->timeTags;
     enabled = kind == FRAMES ? d->framesEnable : kind == HISTOGRAMS ? d->histogramsEnable : d->timeTagsEnable;
     *copied = enabled ? queue_pop(q, buf, capacity) : 0;
     return rc;
 }
-int SYDADEX_GetFramesData(Device *d, uint32_t *buf, uint64_t capacity, uint64_t *copied) { LOCKED(get_data(d, FRAMES, buf, capacity, copied)); }
-int SYDADEX_GetHistogramData(Device *d, uint32_t *buf, uint64_t capacity, uint64_t *copied) { LOCKED(get_data(d, HISTOGRAMS, buf, capacity, copied)); }
-int SYDADEX_GetTimeTagsData(Device *d, uint64_t *buf, uint64_t capacity, uint64_t *copied) { LOCKED(get_data(d, TIME_TAGS, buf, capacity, copied)); }
+int SYDADEX_GetFramesData(Device *d, uint32_t *buf, uint64_t capacity, uint64_t *copied) { LOCKED_OPEN(get_data(d, FRAMES, buf, capacity, copied)); }
+int SYDADEX_GetHistogramData(Device *d, uint32_t *buf, uint64_t capacity, uint64_t *copied) { LOCKED_OPEN(get_data(d, HISTOGRAMS, buf, capacity, copied)); }
+int SYDADEX_GetTimeTagsData(Device *d, uint64_t *buf, uint64_t capacity, uint64_t *copied) { LOCKED_OPEN(get_data(d, TIME_TAGS, buf, capacity, copied)); }
 
 /* The counts and histograms of every sensor pixel since the last call. */
 static int get_live_data(Device *d, uint32_t *counts, uint32_t *histograms, uint8_t *isNew)
 {
-    int rc = need_open(d);
+    int rc;
     size_t pixels;
-    if (!rc && (!counts || !histograms || !isNew))
-        rc = NULL_POINTER;
-    if (rc)
-        return rc;
+    if (!counts || !histograms || !isNew)
+        return NULL_POINTER;
     rc = advance(d);
     *isNew = (uint8_t)d->liveIsNew;
     if (d->liveIsNew) {
@@ -1067,95 +1042,49 @@ static int get_live_data(Device *d, uint32_t *counts, uint32_t *histograms, uint
     }
     return rc;
 }
-int SYDADEX_GetLiveData(Device *d, uint32_t *counts, uint32_t *histograms, uint8_t *isNew) { LOCKED(get_live_data(d, counts, histograms, isNew)); }
+int SYDADEX_GetLiveData(Device *d, uint32_t *counts, uint32_t *histograms, uint8_t *isNew) { LOCKED_OPEN(get_live_data(d, counts, histograms, isNew)); }
 
 static int get_acquisition_info(Device *d, SYDADEX_AcquisitionInfo *info)
 {
-    int rc = need_open(d);
-    if (!rc && !info)
-        rc = NULL_POINTER;
-    if (rc)
-        return rc;
+    int rc;
+    if (!info)
+        return NULL_POINTER;
     rc = advance(d);
     memset(info, 0, sizeof(*info));
     strcpy(info->DateTime, d->dateTime);
     info->acquiredFramesCount = d->produced;
     return rc;
 }
-int SYDADEX_GetAcquisitionInfo(Device *d, SYDADEX_AcquisitionInfo *info) { LOCKED(get_acquisition_info(d, info)); }
+int SYDADEX_GetAcquisitionInfo(Device *d, SYDADEX_AcquisitionInfo *info) { LOCKED_OPEN(get_acquisition_info(d, info)); }
 
-static int config_start_external(Device *d, double frameRate, double threshold, uint8_t posedge, int32_t divFactor)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_start_external(d, frameRate, threshold, posedge, divFactor);
-}
-int SYDADEX_ConfigFrameStartExternal(Device *d, double frameRate, double threshold, uint8_t posedge, int32_t divFactor) { LOCKED(config_start_external(d, frameRate, threshold, posedge, divFactor)); }
+int SYDADEX_ConfigFrameStartExternal(Device *d, double frameRate, double threshold, uint8_t posedge, int32_t divFactor) { LOCKED_OPEN(cfg_start_external(d, frameRate, threshold, posedge, divFactor)); }
 
-static int config_start_internal(Device *d, double frameRate, double *actualBin)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_start_internal(d, frameRate, actualBin);
-}
-int SYDADEX_ConfigFrameStartInternal(Device *d, double frameRate, double *actualBin) { LOCKED(config_start_internal(d, frameRate, actualBin)); }
+int SYDADEX_ConfigFrameStartInternal(Device *d, double frameRate, double *actualBin) { LOCKED_OPEN(cfg_start_internal(d, frameRate, actualBin)); }
 
-static int config_gate_external(Device *d, double threshold, uint8_t invert)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_gate_external(d, threshold, invert);
-}
-int SYDADEX_ConfigGateExternal(Device *d, double threshold, uint8_t invert) { LOCKED(config_gate_external(d, threshold, invert)); }
+int SYDADEX_ConfigGateExternal(Device *d, double threshold, uint8_t invert) { LOCKED_OPEN(cfg_gate_external(d, threshold, invert)); }
 
-static int config_gate_internal(Device *d, const int32_t *pattern, int32_t len)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_gate_internal(d, pattern, len);
-}
-int SYDADEX_ConfigGateInternal(Device *d, const int32_t *pattern, int32_t len) { LOCKED(config_gate_internal(d, pattern, len)); }
+int SYDADEX_ConfigGateInternal(Device *d, const int32_t *pattern, int32_t len) { LOCKED_OPEN(cfg_gate_internal(d, pattern, len)); }
 
-static int config_laser_sync(Device *d, const int32_t *pattern, int32_t len)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_laser_sync(d, pattern, len);
-}
-int SYDADEX_ConfigLaserSync(Device *d, const int32_t *pattern, int32_t len) { LOCKED(config_laser_sync(d, pattern, len)); }
+int SYDADEX_ConfigLaserSync(Device *d, const int32_t *pattern, int32_t len) { LOCKED_OPEN(cfg_laser_sync(d, pattern, len)); }
 
-static int config_outputs(Device *d, int32_t chan1, int32_t chan2, int32_t chan3)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_outputs(d, chan1, chan2, chan3);
-}
-int SYDADEX_ConfigOutputs(Device *d, int32_t chan1, int32_t chan2, int32_t chan3) { LOCKED(config_outputs(d, chan1, chan2, chan3)); }
+int SYDADEX_ConfigOutputs(Device *d, int32_t chan1, int32_t chan2, int32_t chan3) { LOCKED_OPEN(cfg_outputs(d, chan1, chan2, chan3)); }
 
-static int config_aux_inputs(Device *d, int32_t modeA, int32_t modeB, double thresholdA)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_aux_inputs(d, modeA, modeB, thresholdA);
-}
-int SYDADEX_ConfigAuxiliaryInputs(Device *d, int32_t modeA, int32_t modeB, double thresholdA) { LOCKED(config_aux_inputs(d, modeA, modeB, thresholdA)); }
+int SYDADEX_ConfigAuxiliaryInputs(Device *d, int32_t modeA, int32_t modeB, double thresholdA) { LOCKED_OPEN(cfg_aux_inputs(d, modeA, modeB, thresholdA)); }
 
-static int config_trigger_external(Device *d, int32_t frameBurstCount)
-{
-    int rc = need_open(d);
-    return rc ? rc : cfg_trigger_external(d, frameBurstCount);
-}
-int SYDADEX_ConfigTriggerExternal(Device *d, int32_t frameBurstCount) { LOCKED(config_trigger_external(d, frameBurstCount)); }
+int SYDADEX_ConfigTriggerExternal(Device *d, int32_t frameBurstCount) { LOCKED_OPEN(cfg_trigger_external(d, frameBurstCount)); }
 
 static int config_trigger_internal(Device *d)
 {
-    int rc = need_open(d);
-    if (!rc)
-        d->s.acquireOnExtTrigger = 0;
-    return rc;
+    d->s.acquireOnExtTrigger = 0;
+    return NO_ERR;
 }
-int SYDADEX_ConfigTriggerInternal(Device *d) { LOCKED(config_trigger_internal(d)); }
+int SYDADEX_ConfigTriggerInternal(Device *d) { LOCKED_OPEN(config_trigger_internal(d)); }
 
 static int load_settings(Device *d, const char *path)
 {
     SettingsFile *sf;
     FILE *f;
-    int firstLineOk, rc = need_open(d);
-    if (rc)
-        return rc;
+    int firstLineOk, rc;
     if (!path)
         return NO_SUCH_FILE_OR_DIRECTORY;
     sf = malloc(sizeof(*sf));
@@ -1171,16 +1100,12 @@ static int load_settings(Device *d, const char *path)
     free(sf);
     return rc;
 }
-int SYDADEX_LoadSettingsFromFile(Device *d, const char *path) { LOCKED(load_settings(d, path)); }
+int SYDADEX_LoadSettingsFromFile(Device *d, const char *path) { LOCKED_OPEN(load_settings(d, path)); }
 
 /* header: 0 for a settings file, 1 for a data file's header. */
 static int save_settings(Device *d, const char *path, int header)
 {
-    FILE *f;
-    int rc = need_open(d);
-    if (rc)
-        return rc;
-    f = path ? fopen(path, "wb") : NULL;
+    FILE *f = path ? fopen(path, "wb") : NULL;
     if (!f)
         return NO_SUCH_FILE_OR_DIRECTORY;
     if (header)
@@ -1190,27 +1115,22 @@ static int save_settings(Device *d, const char *path, int header)
     fclose(f);
     return NO_ERR;
 }
-int SYDADEX_SaveSettingsToFile(Device *d, const char *path) { LOCKED(save_settings(d, path, 0)); }
-int SYDADEX_UTIL_SaveFileHeader(Device *d, const char *path) { LOCKED(save_settings(d, path, 1)); }
+int SYDADEX_SaveSettingsToFile(Device *d, const char *path) { LOCKED_OPEN(save_settings(d, path, 0)); }
+int SYDADEX_UTIL_SaveFileHeader(Device *d, const char *path) { LOCKED_OPEN(save_settings(d, path, 1)); }
 
 static int get_camera_settings(Device *d, SydadexCameraSettings *settings)
 {
-    int rc = need_open(d);
-    if (!rc && !settings)
-        rc = NULL_POINTER;
-    if (!rc)
-        *settings = d->s;
-    return rc;
+    if (!settings)
+        return NULL_POINTER;
+    *settings = d->s;
+    return NO_ERR;
 }
-int SYDADEX_GetCameraSettings(Device *d, SydadexCameraSettings *settings) { LOCKED(get_camera_settings(d, settings)); }
+int SYDADEX_GetCameraSettings(Device *d, SydadexCameraSettings *settings) { LOCKED_OPEN(get_camera_settings(d, settings)); }
 
 static int get_status(Device *d, SydadexDiagnosticsData *data)
 {
-    int rc = need_open(d);
-    if (!rc && !data)
-        rc = NULL_POINTER;
-    if (rc)
-        return rc;
+    if (!data)
+        return NULL_POINTER;
     if (d->open == OPEN_CONVERTER)
         return DEVICE_OPEN_AS_CONVERTER;
     memset(data, 0, sizeof(*data));
@@ -1229,4 +1149,4 @@ static int get_status(Device *d, SydadexDiagnosticsData *data)
     data->T_spad_int_ntc = 29.5;
     return NO_ERR;
 }
-int SYDADEX_UTIL_GetStatus(Device *d, SydadexDiagnosticsData *data) { LOCKED(get_status(d, data)); }
+int SYDADEX_UTIL_GetStatus(Device *d, SydadexDiagnosticsData *data) { LOCKED_OPEN(get_status(d, data)); }

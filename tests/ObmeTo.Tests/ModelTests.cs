@@ -98,6 +98,17 @@ namespace ObmeTo.Tests
         }
 
         [Fact]
+        public void DiagnosticsAndDeviceInfoDescribeTheOpenCamera()
+        {
+            ObmeToModel model = ModelWithCamera();
+            model.sydadex.devInfo = model.sydadex.GetDeviceInfo("SIM8X8-0001");
+            model.UpdateDiagnostics();
+            Assert.Equal(13, model.DiagnosticsText.Split('\n').Length);
+            Assert.Contains("Vspad: 24", model.DiagnosticsText);
+            Assert.Contains("Serial: SIM8X8-0001\nSensor: SYDADEX_8X8", model.DeviceInfoText);
+        }
+
+        [Fact]
         public void WithACameraOpenActivePixelsIsHeldToTheSensorAndSetsTheMaximumRate()
         {
             ObmeToModel model = ModelWithCamera();

@@ -661,10 +661,7 @@ namespace ObmeTo
             AcquisitionFilesNumber = data.AcquisitionFilesNumber;
             TrendsPlotPoints = data.TrendsPlotPoints;
 
-            // ApplySettings replaces the pattern collections without telling the grids.
             SignalConfigVm.ApplySettings(data.SignalConfig);
-            SignalConfigVm.UpdateActualTimeValues();
-            SignalConfigVm.UpdatePlots();
         }
 
         public void ExportSydadexConfiguration(string path)

@@ -917,6 +917,8 @@ namespace ObmeTo
 
             GatePattern = data.GatePattern;
             LaserSyncOutPattern = data.LaserSyncOutPattern;
+            UpdateActualTimeValues();
+            UpdatePlots();
 
             Chan1Selection = data.Chan1Selection;
             Chan2Selection = data.Chan2Selection;

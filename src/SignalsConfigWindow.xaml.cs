@@ -107,14 +107,17 @@ namespace ObmeTo
 
         private void StartTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            var vm = (DataContext as ObmeToModel).SignalConfigVm;
+            if (vm == null) return;
+
             // Tab index 0 means an internal start signal; any other tab means an external one.
             if ((sender as TabControl).SelectedIndex == 0)
             {
-                (DataContext as ObmeToModel).SignalConfigVm.StartIsInternal = true;
+                vm.StartIsInternal = true;
             }
             else
             {
-                (DataContext as ObmeToModel).SignalConfigVm.StartIsInternal = false;
+                vm.StartIsInternal = false;
             }
         }
 

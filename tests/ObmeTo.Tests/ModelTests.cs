@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using OxyPlot.Series;
 using Xunit;
 using static ObmeTo.SydadexBase;
 
@@ -47,6 +48,7 @@ namespace ObmeTo.Tests
             Assert.Equal(4, loaded.SignalConfigVm.Chan2Selection);
             Assert.Equal(new[] { 40, 700, 20, 100 }, loaded.SignalConfigVm.GatePattern.Select(e => e.ReqValue));
             Assert.Equal(new[] { "OFF", "ON", "OFF", "ON" }, loaded.SignalConfigVm.GatePattern.Select(e => e.OnOffLabel));
+            Assert.Equal(860, ((LineSeries)loaded.SignalConfigVm.PreviewPlotModelGate.Series[0]).Points.Last().X);
         }
 
         [Fact]

@@ -58,8 +58,8 @@ namespace ObmeTo
                 // Maps min..max linearly onto 0..255. For example, with min 0 and max 1000, a
                 // count of 500 gives Math.Round(127.5) = 128, since Math.Round rounds halves to
                 // even. Values beyond the range get the overshoot or undershoot colour instead of
-                // grey.
-                double normVal = Math.Round((255 * (Convert.ToDouble(values[i]) - min)) / (max - min));
+                // grey. When min equals max, as at the start, the range counts as one count.
+                double normVal = Math.Round((255 * (Convert.ToDouble(values[i]) - min)) / Math.Max(max - min, 1));
                 if (normVal > 255)
                 {
                     normalized[i] = ToBgra32(MapOverShootColor);
@@ -108,9 +108,13 @@ namespace ObmeTo
         public void AutoscaleHistogramY()
         {
             // Leaves headroom above the tallest bin: 1.5 times on the linear axis and one decade
-            // on the log axis. For example, a peak of 200 gives 300 linear and 2000 log.
-            histAxisLinearY.Maximum = 1.5 * HistsAbsMaxValue;
-            histAxisLogY.Maximum = 10.0 * HistsAbsMaxValue;
+            // on the log axis. For example, a peak of 200 gives 300 linear and 2000 log. The
+            // maxima stay while no data has arrived, as a log axis has no range up to zero.
+            if (HistsAbsMaxValue > 0)
+            {
+                histAxisLinearY.Maximum = 1.5 * HistsAbsMaxValue;
+                histAxisLogY.Maximum = 10.0 * HistsAbsMaxValue;
+            }
             histAxisLinearY.Reset();
             histAxisLogY.Reset();
             HistogramPlotModel.InvalidatePlot(true);
@@ -124,7 +128,7 @@ namespace ObmeTo
 
         public void ResetHistogram()
         {
-            Array.Clear(HistData, 0, HistData.Length);
+            lock (HistogramPlotModel) Array.Clear(HistData, 0, HistData.Length);
             // Replots on the UI thread through the dispatcher, since the plot and the bitmap
             // belong to that thread.
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => ReplotLiveData()), new object[] { });
@@ -573,17 +577,25 @@ namespace ObmeTo
         /// <param name="timingMode"></param>
         public void UpdateLiveData(UInt32[] histData, UInt32[] countsData, double time, bool timingMode)
         {
-            //Accumulate data here
-            if(!Accumulation) 
-            histData.CopyTo(HistData, 0);
-            else
+            // Runs on the acquisition thread: the data is written under the locks that
+            // ReplotLiveData and ResetHistogram take on the UI thread.
+            lock (HistogramPlotModel)
             {
-                // Zip builds a new array as long as the shorter input. UInt32 addition is
-                // unchecked by default, so a bin past uint.MaxValue wraps around to a small value.
-                HistData = HistData.Zip(histData, (x, y) => { return x + y; }).ToArray();
+                //Accumulate data here
+                if(!Accumulation) 
+                histData.CopyTo(HistData, 0);
+                else
+                {
+                    // Zip builds a new array as long as the shorter input. UInt32 addition is
+                    // unchecked by default, so a bin past uint.MaxValue wraps around to a small value.
+                    HistData = HistData.Zip(histData, (x, y) => { return x + y; }).ToArray();
+                }
             }
-            countsData.CopyTo(CountsData, 0);
-            Time = time;
+            lock (TrendsPlotModel)
+            {
+                countsData.CopyTo(CountsData, 0);
+                Time = time;
+            }
             TimingMode = timingMode;
 
             // ApplicationIdle priority lets input and rendering run before the replot. This means
@@ -598,7 +610,7 @@ namespace ObmeTo
         /// </summary>
         public void ReplotLiveData()
         {
-            UpdatePixelsMap(CountsData, DisplayCountsMin, DisplayCountsMax);
+            lock (TrendsPlotModel) UpdatePixelsMap(CountsData, DisplayCountsMin, DisplayCountsMax);
 
             HistsAbsMaxValue = 0;
             int seriesCount = 0;
@@ -675,6 +687,7 @@ namespace ObmeTo
 
                     {
                         counts = 0;
+                        visiblePixPresent = false;
 
                         int visiblePix = 0;
 
@@ -718,8 +731,10 @@ namespace ObmeTo
                             tSeries.Points.RemoveRange(0, idxToRemoveUpTo);
                             // Time is -1 after ClearTrendsPlot, so no point is added until a new
                             // acquisition time arrives. Groups with no flagged pixel add nothing.
+                            // A replot with no new data replaces the point at the same time.
                             if (visiblePixPresent && Time >= 0)
                             {
+                                if (tSeries.Points.Count > 0 && tSeries.Points[tSeries.Points.Count - 1].X == Time) tSeries.Points.RemoveAt(tSeries.Points.Count - 1);
                                 tSeries.Points.Add(new DataPoint(Time, counts));
                             }
                         }

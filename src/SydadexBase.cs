@@ -253,10 +253,9 @@ namespace ObmeTo
         public const int MIN_GATE_ON = 5;
 
         /// <summary>
-        /// The handle is static, so every SydadexBase instance shares it. Constructing another
-        /// instance replaces the handle that all existing instances then use.
+        /// Each SydadexBase instance holds its own native instance handle.
         /// </summary>
-        static IntPtr sydadex;
+        IntPtr sydadex;
         private SYDADEX_Return errCode;
 
         [DllImport("SYDADEX_SDK.dll", CallingConvention = CallingConvention.Cdecl)]

@@ -2,9 +2,6 @@ using System.IO;
 using Xunit;
 using static ObmeTo.SydadexBase;
 
-// Sydadex keeps one static SDK handle for every instance, so no two tests may run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ObmeTo.Tests
 {
     /// <summary>
